@@ -14,10 +14,10 @@ namespace TelnoVo.Launcher
 {
     internal sealed class LauncherWindow : Form
     {
-        private static readonly Color Gold = Color.FromArgb(255, 225, 147);
-        private static readonly Color Pale = Color.FromArgb(235, 215, 175);
-        private static readonly Color Border = Color.FromArgb(152, 112, 53);
-        private static readonly Color Dark = Color.FromArgb(24, 14, 8);
+        internal static readonly Color Gold = Color.FromArgb(255, 225, 147);
+        internal static readonly Color Pale = Color.FromArgb(235, 215, 175);
+        internal static readonly Color Border = Color.FromArgb(152, 112, 53);
+        internal static readonly Color Dark = Color.FromArgb(24, 14, 8);
 
         private readonly HttpClient http;
         private readonly Updater updater;
