@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -74,14 +75,14 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void ResumesAPartialDownload() {
+	public async Task ResumesAPartialDownload() {
 		using (var channel = new Channel()) {
 			var release = channel.Latest();
 			string game = Harness.Temp(), part = Path.Combine(game, "staging", release.sha256 + ".part");
 			Directory.CreateDirectory(Path.GetDirectoryName(part));
 			File.WriteAllBytes(part, File.ReadAllBytes(Path.Combine(channel.Www, release.file)).Take(1000).ToArray());
 			var updater = channel.Updater(game);
-			var installed = updater.Refresh(null, CancellationToken.None).Result;
+			var installed = await updater.Refresh(null, CancellationToken.None);
 			Assert.Equal(1000, updater.LastDownloadStart);
 			Assert.Equal(1, updater.Playable().release.revision);
 			Assert.Equal(installed.directory, updater.Playable().directory);
@@ -89,16 +90,16 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void ReactivatesAnUnchangedPackage() {
+	public async Task ReactivatesAnUnchangedPackage() {
 		using (var channel = new Channel()) {
 			string game = Harness.Temp();
-			var first = channel.Updater(game).Refresh(null, CancellationToken.None).Result;
+			var first = await channel.Updater(game).Refresh(null, CancellationToken.None);
 			channel.Publish(2);
-			channel.Updater(game).Refresh(null, CancellationToken.None).Wait();
+			await channel.Updater(game).Refresh(null, CancellationToken.None);
 			channel.Publish(3, same: true);
 			// Without the package on the channel, only a re-activation can succeed.
 			File.Delete(Path.Combine(channel.Www, channel.Latest().file));
-			var again = channel.Updater(game).Refresh(null, CancellationToken.None).Result;
+			var again = await channel.Updater(game).Refresh(null, CancellationToken.None);
 			Assert.Equal(3, again.release.revision);
 			Assert.StartsWith("2-", again.directory);
 			Assert.False(File.Exists(Path.Combine(game, "previous.json")));

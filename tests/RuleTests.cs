@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -47,17 +48,17 @@ public class RuleTests {
 	}
 
 	[Fact]
-	public void RefreshRefusesWhatDoesNotFollowTheInstalledCopy() {
+	public async Task RefreshRefusesWhatDoesNotFollowTheInstalledCopy() {
 		using (var channel = new Channel()) {
 			string game = Harness.Temp();
 			var updater = channel.Updater(game);
 			var first = channel.Latest();
 			channel.Publish(2);
-			updater.Refresh(null, CancellationToken.None).Wait();
+			await updater.Refresh(null, CancellationToken.None);
 			var latest = channel.Latest();
-			Assert.Contains("anterior", Refused(updater, first).Message);
+			Assert.Contains("anterior", (await Refused(updater, first)).Message);
 			var conflict = Announce(channel, Path.Combine(channel.Www, first.file), 2);
-			Assert.Contains("conflita", Refused(updater, conflict).Message);
+			Assert.Contains("conflita", (await Refused(updater, conflict)).Message);
 			// A package with one file more than the game's.
 			string extra = Path.Combine(channel.Www, "extra.zip");
 			File.Copy(Path.Combine(channel.Www, latest.file), extra);
@@ -67,29 +68,28 @@ public class RuleTests {
 				}
 			}
 			var unexpected = Announce(channel, extra, 3);
-			Assert.Contains("inesperado", Refused(updater, unexpected).Message);
+			Assert.Contains("inesperado", (await Refused(updater, unexpected)).Message);
 			Assert.False(File.Exists(Path.Combine(game, "staging", unexpected.sha256 + ".part")));
 			var tampered = Announce(channel, Path.Combine(channel.Www, latest.file), 3);
 			tampered.sha256 = new string('f', 64);
-			Assert.Contains("integridade", Refused(updater, tampered).Message);
+			Assert.Contains("integridade", (await Refused(updater, tampered)).Message);
 			Assert.False(File.Exists(Path.Combine(game, "staging", tampered.sha256 + ".part")));
 			Assert.Equal(2, updater.Playable().release.revision);
 		}
 	}
 
-	static Exception Refused(Updater updater, Release known) {
-		var error = Assert.Throws<AggregateException>(() => updater.Refresh(null, CancellationToken.None, known).Wait());
-		return Assert.IsType<InvalidDataException>(error.InnerException);
+	static Task<InvalidDataException> Refused(Updater updater, Release known) {
+		return Assert.ThrowsAsync<InvalidDataException>(() => updater.Refresh(null, CancellationToken.None, known));
 	}
 
 	[Fact]
-	public void PlayableFallsBackAndPruneKeepsTwo() {
+	public async Task PlayableFallsBackAndPruneKeepsTwo() {
 		using (var channel = new Channel()) {
 			string game = Harness.Temp(), active = Path.Combine(game, "active.json");
 			var updater = channel.Updater(game);
 			for (int revision = 1; revision <= 3; revision++) {
 				channel.Publish(revision);
-				updater.Refresh(null, CancellationToken.None).Wait();
+				await updater.Refresh(null, CancellationToken.None);
 			}
 			var kept = Directory.GetDirectories(Path.Combine(game, "versions")).Select(d => Path.GetFileName(d).Substring(0, 2)).OrderBy(n => n);
 			Assert.Equal(new[] { "2-", "3-" }, kept);
