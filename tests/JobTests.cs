@@ -1,5 +1,6 @@
 namespace TelnoVo.Launcher.Tests;
 
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -109,11 +110,21 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void OffersARetryWhenTheChannelIsDown() {
+	public async Task FallsBackWhenTheChannelIsDown() {
 		string dir = Harness.Temp();
-		using (Harness.Open(dir, "--portatil", "--canal=http://127.0.0.1:" + Harness.FreePort() + "/latest.json")) {
-			Harness.WaitFor(() => Harness.Shows("Tentar novamente"), "Tentar novamente");
+		Uri url;
+		using (var channel = new Channel()) {
+			url = channel.Url;
+			await channel.Updater(Path.Combine(dir, "Godot Beta")).Refresh(null, CancellationToken.None);
+		}
+		using (Harness.Open(dir, "--portatil", "--canal=" + url)) {
+			Harness.WaitFor(() => Harness.Shows("Verificar atualiza"), "o link");
 			Assert.True(Harness.Shows("O servidor de atualiza.* indispon"));
+			Assert.True(Harness.Shows("instalada: Alpha 1 "));
+		}
+		// With no copy to play, Jogar becomes the retry.
+		using (Harness.Open(Harness.Temp(), "--portatil", "--canal=" + url)) {
+			Harness.WaitFor(() => Harness.Shows("Tentar novamente"), "Tentar novamente");
 		}
 	}
 
