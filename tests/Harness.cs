@@ -7,6 +7,7 @@ namespace TelnoVo.Launcher.Tests;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -62,13 +63,7 @@ internal static class Harness {
 	}
 	internal static Result Run(params string[] args) { return RunAt(Exe, args); }
 	internal static Window Open(string dir, params string[] args) {
-		return new Window(dir, Process.Start(Info(Exe, Prepend("--pasta=" + dir, args))));
-	}
-	static string[] Prepend(string first, string[] rest) {
-		var all = new string[rest.Length + 1];
-		all[0] = first;
-		rest.CopyTo(all, 1);
-		return all;
+		return new Window(dir, Process.Start(Info(Exe, args.Prepend("--pasta=" + dir).ToArray())));
 	}
 	internal static void Stop(string mark) {
 		Process.Start("pkill", "-f \"" + mark + "\"").WaitForExit();
@@ -91,7 +86,7 @@ internal static class Harness {
 	// Mono gives each control its own X window named after its text, so a visible caption is
 	// what the player sees. xdotool reads the Latin-1 name: patterns keep to ASCII.
 	internal static bool Shows(string text) {
-		using (var process = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + text + "\"") { UseShellExecute = false, RedirectStandardOutput = true })) {
+		using (var process = Process.Start(Info("xdotool", new[] { "search", "--onlyvisible", "--name", text }))) {
 			string found = process.StandardOutput.ReadToEnd();
 			process.WaitForExit();
 			return found.Trim().Length > 0;

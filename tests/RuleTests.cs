@@ -38,7 +38,7 @@ public class RuleTests {
 		Assert.Throws<InvalidDataException>(() => Release.Parse(bad));
 	}
 
-	static Release Announce(Channel channel, string zip, long revision) {
+	static Release Announce(string zip, long revision) {
 		using (var sha = SHA256.Create()) {
 			return new Release {
 				schema = 1, revision = revision, version = "Alpha " + revision, file = Path.GetFileName(zip), bytes = new FileInfo(zip).Length,
@@ -57,7 +57,7 @@ public class RuleTests {
 			await updater.Refresh(null, CancellationToken.None);
 			var latest = channel.Latest();
 			Assert.Contains("anterior", (await Refused(updater, first)).Message);
-			var conflict = Announce(channel, Path.Combine(channel.Www, first.file), 2);
+			var conflict = Announce(Path.Combine(channel.Www, first.file), 2);
 			Assert.Contains("conflita", (await Refused(updater, conflict)).Message);
 			// A package with one file more than the game's.
 			string extra = Path.Combine(channel.Www, "extra.zip");
@@ -67,10 +67,10 @@ public class RuleTests {
 					writer.Write("x");
 				}
 			}
-			var unexpected = Announce(channel, extra, 3);
+			var unexpected = Announce(extra, 3);
 			Assert.Contains("inesperado", (await Refused(updater, unexpected)).Message);
 			Assert.False(File.Exists(Path.Combine(game, "staging", unexpected.sha256 + ".part")));
-			var tampered = Announce(channel, Path.Combine(channel.Www, latest.file), 3);
+			var tampered = Announce(Path.Combine(channel.Www, latest.file), 3);
 			tampered.sha256 = new string('f', 64);
 			Assert.Contains("integridade", (await Refused(updater, tampered)).Message);
 			Assert.False(File.Exists(Path.Combine(game, "staging", tampered.sha256 + ".part")));
