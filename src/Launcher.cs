@@ -334,8 +334,9 @@ internal static class Installer {
 		// depois de sair e aí some a pasta dele.
 		if (Directory.Exists(p.Launcher) && File.Exists(p.LauncherExe)) {
 			// ping -n 4 waits about three seconds, long enough for this process to exit and
-			// release its own executable before rmdir removes the launcher folder.
-			Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 4 127.0.0.1 >nul & rmdir /s /q \"" + p.Launcher + "\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
+			// release its own executable before rmdir removes the launcher folder, and then the
+			// root folder, which a plain rmdir removes only when nothing else is left in it.
+			Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 4 127.0.0.1 >nul & rmdir /s /q \"" + p.Launcher + "\" & rmdir \"" + p.Root + "\" 2>nul") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
 		}
 		if (Directory.Exists(p.Root) && Directory.GetFileSystemEntries(p.Root).Length == 0) {
 			Directory.Delete(p.Root);

@@ -176,9 +176,12 @@ public class JobTests {
 		using (var channel = new Channel()) {
 			var places = Places.ForTest(Harness.Temp());
 			Harness.Run("--pasta=" + places.Root, "--canal=" + channel.Url, "--jogar-quando-pronto");
+			// A real install keeps its shortcuts outside its folder, so the folder is left empty.
+			Directory.Delete(Path.Combine(places.Root, "Atalhos"), true);
+			places.Desktop = places.StartMenu = null;
 			Installer.Uninstall(places);
 			Assert.False(Directory.Exists(places.Game));
-			Harness.WaitFor(() => !Directory.Exists(places.Launcher), "a pasta do launcher", 15);
+			Harness.WaitFor(() => !Directory.Exists(places.Root), "a pasta do TelnoVo", 15);
 		}
 	}
 
