@@ -24,7 +24,7 @@ internal sealed class Places {
 	// Modo de teste (--pasta=): tudo dentro da pasta informada; atalhos em <pasta>/Atalhos.
 	internal string Root, Launcher, Game, Desktop, StartMenu, Uninstall;
 	internal bool Registry; // gravar Programas e Recursos / Apps do Windows
-	internal string LauncherExe { get { return Path.Combine(Launcher, "BradeTix.exe"); } }
+	internal string LauncherExe { get { return Path.Combine(Launcher, Installer.ExeName); } }
 
 	internal static Places Default() {
 		string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelnoVo");
@@ -243,7 +243,7 @@ internal static class Installer {
 			// remove action in the Windows list.
 			using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)) {
 				key.SetValue("DisplayName", "TelnoVo (Alpha)");
-				key.SetValue("DisplayVersion", "1.1.0");
+				key.SetValue("DisplayVersion", Program.Build);
 				key.SetValue("Publisher", "TelnoVo");
 				key.SetValue("DisplayIcon", p.LauncherExe + ",0");
 				key.SetValue("InstallLocation", p.Root);
@@ -587,7 +587,7 @@ internal static class Program {
 	static Release ReadManifest(string path) {
 		// The size is checked before reading, capped at 8 KiB (8192 bytes). A missing file throws,
 		// and the error is reported on the console.
-		if (new FileInfo(path).Length > 8 * 1024) {
+		if (new FileInfo(path).Length > Release.ManifestLimit) {
 			throw new InvalidDataException("Manifesto grande demais.");
 		}
 		return Release.Parse(File.ReadAllText(path));

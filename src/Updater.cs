@@ -251,7 +251,7 @@ namespace TelnoVo.Launcher {
 									.ConfigureAwait(false)) != 0) {
 								// The notice is capped at 8 KB. Reading stops with an error as
 								// soon as a chunk would pass the cap.
-								if (bytes.Length + count > 8192) {
+								if (bytes.Length + count > Release.ManifestLimit) {
 									throw new InvalidDataException(
 										"O manifesto excede o tamanho permitido.");
 								}
