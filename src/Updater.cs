@@ -72,8 +72,7 @@ namespace TelnoVo.Launcher {
 				if (!File.Exists(path) || new FileInfo(path).Length > 8192) {
 					return null;
 				}
-				Installation state;
-				state = new JavaScriptSerializer().Deserialize<Installation>(File.ReadAllText(path));
+				Installation state = new JavaScriptSerializer().Deserialize<Installation>(File.ReadAllText(path));
 				if (state == null || state.release == null || state.exeBytes <= 0
 						|| state.pckBytes <= 0) {
 					return null;
@@ -224,7 +223,7 @@ namespace TelnoVo.Launcher {
 					Prune(installation.directory);
 					return installation;
 				} finally {
-					Updater.TryDelete(Staging, work);
+					TryDelete(Staging, work);
 				}
 			} finally {
 				if (guard != null) {
@@ -239,7 +238,7 @@ namespace TelnoVo.Launcher {
 					NoCache = true,
 				};
 				using (HttpResponseMessage response = await client.SendAsync(
-						request, System.Net.Http.HttpCompletionOption.ResponseHeadersRead,
+						request, HttpCompletionOption.ResponseHeadersRead,
 						cancel).ConfigureAwait(false)) {
 					response.EnsureSuccessStatusCode();
 					using (Stream input = await response.Content.ReadAsStreamAsync()
@@ -320,7 +319,7 @@ namespace TelnoVo.Launcher {
 							offset, null);
 					}
 					using (HttpResponseMessage response = await client.SendAsync(request,
-							System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cancel)
+							HttpCompletionOption.ResponseHeadersRead, cancel)
 							.ConfigureAwait(false)) {
 						response.EnsureSuccessStatusCode();
 						System.Net.Http.Headers.ContentRangeHeaderValue range =
@@ -414,7 +413,7 @@ namespace TelnoVo.Launcher {
 		internal async Task DownloadSmall(string relative, long bytes, string sha256,
 				string destination, CancellationToken cancel) {
 			using (HttpResponseMessage response = await client.GetAsync(
-					new Uri(channel, relative), System.Net.Http.HttpCompletionOption.ResponseHeadersRead,
+					new Uri(channel, relative), HttpCompletionOption.ResponseHeadersRead,
 					cancel).ConfigureAwait(false)) {
 				response.EnsureSuccessStatusCode();
 				if (response.Content.Headers.ContentLength != null
