@@ -393,13 +393,13 @@ internal sealed class GameSettings : Form {
 		mode.SelectedIndexChanged += delegate { resolution.Enabled = mode.SelectedIndex == 0; };
 		resolution.Enabled = mode.SelectedIndex == 0;
 		valueLabel = AddLabel("", 23, 112, 180);
-		int tone;
-		if (!int.TryParse(Value(lines, "audio", "volume"), out tone)) {
-			tone = 70;
+		int level;
+		if (!int.TryParse(Value(lines, "audio", "volume"), out level)) {
+			level = 70;
 		}
 		// Clamped because TrackBar throws when Value falls outside Minimum..Maximum. A missing or
 		// non-numeric volume becomes 70.
-		volume = new TrackBar { Bounds = new Rectangle(21, 137, 334, 38), Minimum = 0, Maximum = 100, Value = Math.Min(100, Math.Max(0, tone)), TickStyle = TickStyle.None };
+		volume = new TrackBar { Bounds = new Rectangle(21, 137, 334, 38), Minimum = 0, Maximum = 100, Value = Math.Min(100, Math.Max(0, level)), TickStyle = TickStyle.None };
 		volume.ValueChanged += delegate { valueLabel.Text = "Volume da música · " + volume.Value + "%"; };
 		valueLabel.Text = "Volume da música · " + volume.Value + "%";
 		Controls.Add(volume);
