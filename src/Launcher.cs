@@ -6,15 +6,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 // ===================== entrada =====================
